@@ -91,8 +91,9 @@ namespace StandIns.SqlServer
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
+                // the client went away; the connection ends
             }
             finally
             {

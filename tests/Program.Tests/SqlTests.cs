@@ -113,6 +113,8 @@ public class SqlTests
         Assert.Equal(new object[] { 4, "Don" }, ((DataRow)Assert.Single(dt.Rows)).ItemArray);
         Assert.Equal(1, SQL.executeScalar("GetPeople", strCon, new[] { "@Name" }, new[] { "A%" }));
         Assert.Equal(0, SQL.storedProcedureScaler("AddPerson", strCon, new[] { "@Name", "@Identity" }, new[] { "Eve", "null" }, 10, out strError));
+        SQL.updateCustomCommand("CREATE PROCEDURE ClearOrders AS DELETE FROM Orders", strCon);
+        Assert.Equal(0, SQL.storedProcedureScaler("ClearOrders", strCon, 10, out strError));
         Assert.Equal(0, SQL.storedProcedureDelete("RenamePerson", strCon, new[] { "@Id", "@Name" }, new[] { "5", "Eva" }));
         Assert.Equal("Eva", SQL.executeScalar("People", new[] { "Name" }, new[] { "Id" }, new[] { "5" }, "", strCon));
     }
