@@ -8,7 +8,7 @@ using BackupClient.ClientCommand;
 using Microsoft.Win32;
 using Xunit;
 
-public class BackupClientTests
+public class BackupClientTests : IDisposable
 {
     const string ClientKey = "SOFTWARE\\BraleZo\\ROBOBAK";
     const int Port = 18417;
@@ -26,6 +26,11 @@ public class BackupClientTests
         }
         File.WriteAllText(Path.Combine(m_folder, "GeneralSettings.xml"),
             "<GeneralSettings><Username>client</Username><Password>secret</Password><DownloadClientLink>http://127.0.0.1:" + Port + "/</DownloadClientLink></GeneralSettings>");
+    }
+
+    public void Dispose()
+    {
+        Registry.LocalMachine.DeleteSubKeyTree(ClientKey, false);
     }
 
     int RunCommands(string strOptions)
