@@ -339,7 +339,11 @@ CREATE TEMP VIEW sys_assembly_types AS SELECT NULL AS assembly_id, NULL AS assem
             Procedure proc = null;
             foreach (string definition in SYS_PROCEDURES)
             {
-                proc = Parse(definition).Name.Equals(BareName(name), StringComparison.OrdinalIgnoreCase) ? Parse(definition) : proc;
+                Procedure sys = Parse(definition);
+                if (sys.Name.Equals(BareName(name), StringComparison.OrdinalIgnoreCase))
+                {
+                    proc = sys;
+                }
             }
             if (proc == null)
             {
