@@ -25,7 +25,7 @@ public class BackupClientTests : IDisposable
             key.SetValue("LastUpdated", "(2020-01-01 10:00:00)");
         }
         File.WriteAllText(Path.Combine(m_folder, "GeneralSettings.xml"),
-            "<GeneralSettings><Username>client</Username><Password>secret</Password><DownloadClientLink>http://127.0.0.1:" + Port + "/</DownloadClientLink></GeneralSettings>");
+            "<GeneralSettings><Username>client</Username><Password>secret</Password><EncryptionKey>site-key</EncryptionKey><DownloadClientLink>http://127.0.0.1:" + Port + "/</DownloadClientLink></GeneralSettings>");
     }
 
     public void Dispose()
@@ -111,7 +111,7 @@ public class BackupClientTests : IDisposable
         Assert.Contains("Error, Web request did not return an installer", LogText());
         Assert.Empty(Directory.GetFiles(m_folder, "*.exe"));
         string strUser = HttpUtility.ParseQueryString(strUrl.Substring(strUrl.IndexOf('?')))["u"];
-        Assert.Equal(8, Convert.FromBase64String(strUser).Length);
+        Assert.Equal(BackupClient.Blowfish.EnCrypts("client", "site-key"), strUser);
         Assert.StartsWith("/get?", strUrl);
     }
 }

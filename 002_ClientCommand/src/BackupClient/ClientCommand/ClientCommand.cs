@@ -59,6 +59,11 @@ namespace BackupClient.ClientCommand
             get { return GeneralSettings.GetSetting("DownloadClientLink"); }
         }
 
+        protected string EncryptionKey
+        {
+            get { return GeneralSettings.GetSetting("EncryptionKey"); }
+        }
+
         #endregion
 
         #region Public Methods

@@ -229,8 +229,8 @@ namespace BackupClient.ClientCommand
 
             if (!string.IsNullOrEmpty(uriAddress))
             {
-                string encryptedUsername = HttpUtility.UrlEncode(Blowfish.EnCrypts(Username, "BLOWFISH_KEY_PLACEHOLDER"));
-                string encryptedPassword = HttpUtility.UrlEncode(Blowfish.EnCrypts(Password, "BLOWFISH_KEY_PLACEHOLDER"));
+                string encryptedUsername = HttpUtility.UrlEncode(Blowfish.EnCrypts(Username, EncryptionKey));
+                string encryptedPassword = HttpUtility.UrlEncode(Blowfish.EnCrypts(Password, EncryptionKey));
                 uriAddress = uriAddress.Replace("%%username%%", encryptedUsername);
                 uriAddress = uriAddress.Replace("%%password%%", encryptedPassword);
                 uriAddress = DownloadClientLink + uriAddress;

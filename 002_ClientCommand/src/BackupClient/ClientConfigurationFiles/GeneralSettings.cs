@@ -4,7 +4,7 @@ using BackupClient.ClientCommand;
 
 namespace BackupClient.ClientConfigurationFiles
 {
-    // The client's general settings (Username, Password and the WebOperator URL links), kept in
+    // The client's general settings (Username, Password, the key that encrypts them and the WebOperator URL links), kept in
     // GeneralSettings.xml in the folder that the registry value DataPath names.
     public static class GeneralSettings
     {
