@@ -1,6 +1,7 @@
 // Stand-in support, not a real provider: the part that the SQL Server Compact and OLE DB/Jet stand-ins
 // (and the SQL Server stand-in's rewrite) share. It hands the work to SQLite through Mono.Data.Sqlite and
 // rewrites only the few T-SQL/Jet forms that DatabaseHelper2008 sends and SQLite lacks.
+using System;
 using System.Data;
 using System.Data.Common;
 using System.Text.RegularExpressions;
@@ -70,14 +71,28 @@ namespace StandIns
             set { Sqlite.CommandTimeout = value; }
         }
 
+        // Set by a stand-in whose engine refuses the command's text: running the command then fails with it.
+        protected string Refused;
+
+        internal SqliteCommand Run()
+        {
+            if (Refused != null)
+            {
+                throw new InvalidOperationException(Refused);
+            }
+            return Sqlite;
+        }
+
         public int ExecuteNonQuery()
         {
-            return Sqlite.ExecuteNonQuery();
+            SqliteCommand cmd = Run();
+            // A statement that the rewrite drops whole (SET IDENTITY_INSERT) leaves nothing to run: the engines give -1 for it.
+            return cmd.CommandText.Trim().Length == 0 ? -1 : cmd.ExecuteNonQuery();
         }
 
         public object ExecuteScalar()
         {
-            return Sqlite.ExecuteScalar();
+            return Run().ExecuteScalar();
         }
     }
 
@@ -87,12 +102,12 @@ namespace StandIns
 
         public int Fill(DataSet ds)
         {
-            return new SqliteDataAdapter(SelectCommand.Sqlite).Fill(ds);
+            return new SqliteDataAdapter(SelectCommand.Run()).Fill(ds);
         }
 
         public int Fill(DataSet ds, string strSrcTable)
         {
-            return new SqliteDataAdapter(SelectCommand.Sqlite).Fill(ds, strSrcTable);
+            return new SqliteDataAdapter(SelectCommand.Run()).Fill(ds, strSrcTable);
         }
     }
 }

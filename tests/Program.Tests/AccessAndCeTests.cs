@@ -47,8 +47,7 @@ public class AccessAndCeTests
         Assert.Equal(2, Access.updateCommand("T", new[] { "Name" }, new object[] { "NULL" }, new[] { "" }, new object[0], strCon));
         Assert.Equal(DBNull.Value, Access.selectCustomCommand("SELECT Name FROM T", strCon).Tables[0].Rows[1][0]);
 
-        DataSet ds = Access.selectCommand("Missing", new string[0], new[] { "" }, new string[0], "", "", strCon);
-        Assert.Empty(ds.Tables);
+        Assert.ThrowsAny<Exception>(() => Access.selectCommand("Missing", new string[0], new[] { "" }, new string[0], "", "", strCon));
     }
 
     [Fact]
@@ -72,9 +71,9 @@ public class AccessAndCeTests
     }
 
     [Fact]
-    public void CeInsertGivesZeroWhenItFails()
+    public void CeInsertFailureIsThrown()
     {
         string strCon = "Data Source=" + NewDb("CREATE TABLE Items (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL)");
-        Assert.Equal(0, SQLCE.insertCommand("Items", new[] { "Name" }, new object[] { "null" }, strCon));
+        Assert.ThrowsAny<Exception>(() => SQLCE.insertCommand("Items", new[] { "Name" }, new object[] { "null" }, strCon));
     }
 }

@@ -150,7 +150,12 @@ public class SqlTests
         string strXml = SQL.GetXMLDatabaseSchema(strDb, strCon);
         Assert.Contains("<TABLE>\r\n<NAME>People</NAME>\r\n<COLUMN>\r\n<COLUMN_NAME>Id</COLUMN_NAME>\r\n<DATA_TYPE>integer</DATA_TYPE>", strXml);
         Assert.Contains("<COLUMN_NAME>Note</COLUMN_NAME>\r\n<DATA_TYPE>nvarchar</DATA_TYPE>\r\n<MAX_LENGTH>20</MAX_LENGTH>\r\n<DEFAULT_VALUE>'x'</DEFAULT_VALUE>\r\n<ALLOW_NULL>YES</ALLOW_NULL>", strXml);
-        Assert.Contains("<NAME>GetPeople</NAME>\r\n<CONTENT>CREATE PROCEDURE GetPeople @Name", SQL.GetXMLStoredProcSchema(strDb, strCon));
+        SQL.updateCustomCommand("CREATE PROCEDURE SmallOrders @Total int AS SELECT OrderId FROM Orders WHERE Total < @Total", strCon);
+        string strProcs = SQL.GetXMLStoredProcSchema(strDb, strCon);
+        Assert.Contains("<NAME>GetPeople</NAME>\r\n<CONTENT>CREATE PROCEDURE GetPeople @Name", strProcs);
+        XmlDocument doc = new XmlDocument();
+        doc.LoadXml(strProcs);
+        Assert.Contains("WHERE Total < @Total", doc.InnerText);
         Assert.Contains("<PARAMETER_NAME>@Name</PARAMETER_NAME>\r\n<DATA_TYPE>nvarchar</DATA_TYPE>\r\n<MAX_LENGTH>50</MAX_LENGTH>",
             SQL.GetXMLProcParametersSchema(strDb, strCon));
         Assert.Contains("<NAME>Orders</NAME>\r\n<FOREIGN_KEY>\r\n<CONSTRAINT_NAME>FK_Orders_People</CONSTRAINT_NAME>\r\n<CONSTRAINT_TYPE>FOREIGN KEY</CONSTRAINT_TYPE>",
@@ -178,5 +183,16 @@ public class SqlTests
         Assert.NotNull(doc.SelectSingleNode("/database/tables/table[@name='Orders']/foreign-keys/foreign-key[@name='FK_Orders_People']"));
         Assert.Contains("SET @Identity = SCOPE_IDENTITY()", doc.SelectSingleNode("/database/stored-procedures/stored-procedure[@name='AddPerson']/content").InnerText);
         Assert.NotNull(doc.SelectSingleNode("/database/stored-procedures/stored-procedure[@name='GetPeople']/parameters/parameter[@name='@Name'][@direction='IN']"));
+    }
+
+    [Fact]
+    public void XmlLayoutExportsReleaseTheirConnection()
+    {
+        string strCon = "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=db" + Guid.NewGuid().ToString("N") + ";User ID=sa;Password=pw;Max Pool Size=1;Connect Timeout=2";
+        SQL.updateCustomCommand("CREATE TABLE T (Id INTEGER PRIMARY KEY)", strCon);
+        string strDb = new System.Data.SqlClient.SqlConnectionStringBuilder(strCon).InitialCatalog;
+        SQL.GetXMLDatabaseLayout(strDb, "1", strCon);
+        SQL.GetXMLFullDatabaseSchema(strDb, strCon);
+        Assert.True(SQL.TestConnection(strCon));
     }
 }

@@ -893,7 +893,7 @@ namespace DatabaseHelper2008
             {
                 strXMLSchema += "<PROCEDURE>\r\n" + "<NAME>";
                 strXMLSchema += schema.Rows[i]["SPECIFIC_NAME"].ToString().Trim() + "</NAME>";
-                strXMLSchema += "\r\n<CONTENT>" + GetStoredProcContent(schema.Rows[i]["SPECIFIC_NAME"].ToString().Trim(), strCon);
+                strXMLSchema += "\r\n<CONTENT>" + System.Security.SecurityElement.Escape(GetStoredProcContent(schema.Rows[i]["SPECIFIC_NAME"].ToString().Trim(), strCon));
                 strXMLSchema += "</CONTENT>\r\n</PROCEDURE>\r\n";
             }
             strXMLSchema += "</DATABASE>";
@@ -1228,6 +1228,7 @@ namespace DatabaseHelper2008
             strXMLDatabase += "</triggers>\r\n";
 
             strXMLDatabase += "</database>\r\n";
+            connection.Close();
             return strXMLDatabase;
         }
 
@@ -1351,6 +1352,7 @@ namespace DatabaseHelper2008
                     xnSPParameters.AppendChild(xnParameters);
                 }
             }
+            connection.Close();
             return xmlDBFile;
         }
     }

@@ -238,7 +238,11 @@ namespace DatabaseHelper2008
                 da.Fill(ds, s);
                 oConn.Close();
             }
-            catch { }
+            catch
+            {
+                oConn.Close();
+                throw;
+            }
             return ds;
         }
     }

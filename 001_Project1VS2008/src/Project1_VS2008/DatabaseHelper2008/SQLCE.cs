@@ -33,17 +33,9 @@ namespace DatabaseHelper2008
             sqlConn.Open();
 
             string s = "";
-            if (bSetIdentity == true)
-            {
-                s = "SET IDENTITY_INSERT [" + strTable + "] ON;";
-            }
+            string sIdentity = "SET IDENTITY_INSERT [" + strTable + "] ";
             
             s = s + " INSERT INTO [" + strTable + "] (" + sValues + ") VALUES (" + sName + ")";
-
-            if (bSetIdentity == true)
-            {
-                s = s + "; SET IDENTITY_INSERT [" + strTable + "] OFF;";
-            }
 
             SqlCeCommand command = new SqlCeCommand(s, sqlConn);
         
@@ -66,7 +58,15 @@ namespace DatabaseHelper2008
             int i2 = 0;
             try
             {
+                if (bSetIdentity == true)
+                {
+                    new SqlCeCommand(sIdentity + "ON", sqlConn).ExecuteNonQuery();
+                }
                 i2 = command.ExecuteNonQuery();
+                if (bSetIdentity == true)
+                {
+                    new SqlCeCommand(sIdentity + "OFF", sqlConn).ExecuteNonQuery();
+                }
                 command = new SqlCeCommand("select @@identity", sqlConn);
                 try
                 {
@@ -78,6 +78,8 @@ namespace DatabaseHelper2008
             }
             catch
             {
+                sqlConn.Close();
+                throw;
             }
             sqlConn.Close();
             return i2;
