@@ -31,20 +31,20 @@ namespace DatabaseHelper2008
         // aValues - values we want to insert into respective columns
         public static int insertCommand(string strTable, string[] aFields, object[] aValues, string strCon)
         {
-            string sName = "";
-            string sValues = "";
+            string sParameters = "";
+            string sColumns = "";
             for (int i = 0; i < aFields.Length; i++)
             {
-                sName = sName + "@" + aFields[i].ToString() + ",";
-                sValues = sValues + aFields[i].ToString() + ",";
+                sParameters = sParameters + "@" + aFields[i].ToString() + ",";
+                sColumns = sColumns + aFields[i].ToString() + ",";
             }
-            sName = sName.Remove(sName.Length - 1, 1);
-            sValues = sValues.Remove(sValues.Length - 1, 1);
+            sParameters = sParameters.Remove(sParameters.Length - 1, 1);
+            sColumns = sColumns.Remove(sColumns.Length - 1, 1);
             
             OleDbConnection oConn = new OleDbConnection(strCon);
             oConn.Open();
 
-            string s = "INSERT INTO " + strTable + " (" + sValues + ") VALUES (" + sName + ")";
+            string s = "INSERT INTO " + strTable + " (" + sColumns + ") VALUES (" + sParameters + ")";
             OleDbCommand command = new OleDbCommand(s, oConn);
 
             for (int i = 0; i < aFields.Length; i++)

@@ -19,15 +19,15 @@ namespace DatabaseHelper2008
 
         public static int insertCommand(string strTable, string[] aFields, object[] aValues, string strCon, bool bSetIdentity)
         {
-            string sName = "";
-            string sValues = "";
+            string sParameters = "";
+            string sColumns = "";
             for (int i = 0; i < aFields.Length; i++)
             {
-                sName = sName + "@" + aFields[i].ToString() + ",";
-                sValues = sValues + aFields[i].ToString() + ",";
+                sParameters = sParameters + "@" + aFields[i].ToString() + ",";
+                sColumns = sColumns + aFields[i].ToString() + ",";
             }
-            sName = sName.Remove(sName.Length - 1, 1);
-            sValues = sValues.Remove(sValues.Length - 1, 1);
+            sParameters = sParameters.Remove(sParameters.Length - 1, 1);
+            sColumns = sColumns.Remove(sColumns.Length - 1, 1);
 
             SqlCeConnection sqlConn = new SqlCeConnection(strCon);
             sqlConn.Open();
@@ -35,7 +35,7 @@ namespace DatabaseHelper2008
             string s = "";
             string sIdentity = "SET IDENTITY_INSERT [" + strTable + "] ";
             
-            s = s + " INSERT INTO [" + strTable + "] (" + sValues + ") VALUES (" + sName + ")";
+            s = s + " INSERT INTO [" + strTable + "] (" + sColumns + ") VALUES (" + sParameters + ")";
 
             SqlCeCommand command = new SqlCeCommand(s, sqlConn);
         
