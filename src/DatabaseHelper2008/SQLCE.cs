@@ -32,10 +32,9 @@ namespace DatabaseHelper2008
             SqlCeConnection sqlConn = new SqlCeConnection(strCon);
             sqlConn.Open();
 
-            string s = "";
             string sIdentity = "SET IDENTITY_INSERT [" + strTable + "] ";
             
-            s = s + " INSERT INTO [" + strTable + "] (" + sColumns + ") VALUES (" + sParameters + ")";
+            string s = "INSERT INTO [" + strTable + "] (" + sColumns + ") VALUES (" + sParameters + ")";
 
             SqlCeCommand command = new SqlCeCommand(s, sqlConn);
         
