@@ -773,8 +773,7 @@ namespace DatabaseHelper2008
 
         public static bool doesItemExist(string strTable, string[] aFields, string[] aWhereFields, string[] aWhereValues, string strCon, int commandTimeoutInSeconds)
         {
-            DataSet dsData = new DataSet();
-            dsData = selectCommand(strTable, aFields, aWhereFields, aWhereValues, "", "", commandTimeoutInSeconds, strCon);
+            DataSet dsData = selectCommand(strTable, aFields, aWhereFields, aWhereValues, "", "", commandTimeoutInSeconds, strCon);
             if (dsData.Tables[0].Rows.Count > 0)
             {
                 return true;
