@@ -597,16 +597,16 @@ namespace DatabaseHelper2008
             cmd.ExecuteNonQuery();
             conn.Close();
 
-            int newUsrID = 0;
+            int iIdentity = 0;
             try
             {
-                newUsrID = (int)cmd.Parameters["@IDENTITY"].Value;
+                iIdentity = (int)cmd.Parameters["@IDENTITY"].Value;
             }
             catch
             {
             }
 
-            return newUsrID;
+            return iIdentity;
         }
 
         public static int storedProcedureUpdate(string storedProcedure, string strCon, string[] aParameterFields, string[] aParameterValues)
