@@ -265,10 +265,11 @@ namespace BackupClient.ClientCommand
 
                         Log.writeOutLog(Global.returnError("Success, got the response stream"), false, Log.bEnableLog, 0);
 
+                        FileStream fileStream = null;
                         try
                         {
 
-                            FileStream fileStream = File.Create(downloadLocation, 16384);
+                            fileStream = File.Create(downloadLocation, 16384);
 
                             int bytesRead;
 
@@ -289,6 +290,11 @@ namespace BackupClient.ClientCommand
                         catch (Exception e)
                         {
                             Log.writeOutLog(Global.returnError("Error, can't create the file", e), true, Log.bEnableLog, 0);
+                            response.Close();
+                            if (fileStream != null)
+                            {
+                                fileStream.Close();
+                            }
 
                         }
 
@@ -314,6 +320,7 @@ namespace BackupClient.ClientCommand
                     else
                     {
                         Log.writeOutLog(Global.returnError("Error, Web request did not return an installer"), true, Log.bEnableLog, 1);
+                        response.Close();
                         throw new Exception("Web request did not return an installer");
                     }
                 }
