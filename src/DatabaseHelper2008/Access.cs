@@ -21,7 +21,16 @@ namespace DatabaseHelper2008
             OleDbCommand command = new OleDbCommand(strCustomSqlCommand, oConn);
             oConn.Open();
             command.CommandTimeout = commandTimeoutInSeconds;//additional timeout parameter
-            int i = command.ExecuteNonQuery();
+            int i;
+            try
+            {
+                i = command.ExecuteNonQuery();
+            }
+            catch
+            {
+                oConn.Close();
+                throw;
+            }
             oConn.Close();
             return i;
         }
@@ -59,7 +68,16 @@ namespace DatabaseHelper2008
                 }
             }
 
-            int i2 = command.ExecuteNonQuery();
+            int i2;
+            try
+            {
+                i2 = command.ExecuteNonQuery();
+            }
+            catch
+            {
+                oConn.Close();
+                throw;
+            }
             command = new OleDbCommand("select @@identity", oConn);
             try
             {
@@ -130,7 +148,16 @@ namespace DatabaseHelper2008
             }
             command.CommandTimeout = commandTimeoutInSeconds;//additional timeout parameter
 
-            int i2 = command.ExecuteNonQuery();
+            int i2;
+            try
+            {
+                i2 = command.ExecuteNonQuery();
+            }
+            catch
+            {
+                oConn.Close();
+                throw;
+            }
 
             oConn.Close();
             return i2;
@@ -148,7 +175,16 @@ namespace DatabaseHelper2008
             OleDbCommand command = new OleDbCommand(strUpdate, oConn);
             command.CommandTimeout = commandTimeoutInSeconds;//additional timeout parameter
 
-            int i2 = command.ExecuteNonQuery();
+            int i2;
+            try
+            {
+                i2 = command.ExecuteNonQuery();
+            }
+            catch
+            {
+                oConn.Close();
+                throw;
+            }
 
             oConn.Close();
             return i2;
@@ -168,7 +204,15 @@ namespace DatabaseHelper2008
             oConn.Open();
             DataSet ds = new DataSet();
             da.SelectCommand.CommandTimeout = commandTimeoutInSeconds;//additional timeout parameter
-            da.Fill(ds, strCustomSqlCommand);
+            try
+            {
+                da.Fill(ds, strCustomSqlCommand);
+            }
+            catch
+            {
+                oConn.Close();
+                throw;
+            }
             oConn.Close();
             return ds;
         }

@@ -104,7 +104,16 @@ namespace DatabaseHelper2008
                 }
             }
 
-            int iRow = cmd.ExecuteNonQuery();
+            int iRow;
+            try
+            {
+                iRow = cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             cmd = new SqlCommand("select @@identity", _conn);
             try
             {
@@ -165,7 +174,16 @@ namespace DatabaseHelper2008
             }
 
             cmd.CommandTimeout = commandTimeoutInSeconds;
-            int iRow = cmd.ExecuteNonQuery();
+            int iRow;
+            try
+            {
+                iRow = cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
             return iRow;
         }
@@ -183,7 +201,16 @@ namespace DatabaseHelper2008
             _conn.Open();
 
             cmd.CommandTimeout = commandTimeoutInSeconds;
-            int iNum = cmd.ExecuteNonQuery();
+            int iNum;
+            try
+            {
+                iNum = cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
 
             return iNum;
@@ -246,7 +273,16 @@ namespace DatabaseHelper2008
             }
 
             cmd.CommandTimeout = commandTimeoutInSeconds;
-            int iNumOfRows = cmd.ExecuteNonQuery();
+            int iNumOfRows;
+            try
+            {
+                iNumOfRows = cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
             return iNumOfRows;
         }
@@ -263,7 +299,16 @@ namespace DatabaseHelper2008
             _conn.Open();
             SqlCommand cmd = new SqlCommand(strUpdate, _conn);
             cmd.CommandTimeout = commandTimeoutInSeconds;
-            int iNum = cmd.ExecuteNonQuery();
+            int iNum;
+            try
+            {
+                iNum = cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
 
             return iNum;
@@ -340,7 +385,15 @@ namespace DatabaseHelper2008
             DataSet ds = new DataSet();
 
             da.SelectCommand.CommandTimeout = commandTimeoutInSeconds;
-            da.Fill(ds, strCommand);
+            try
+            {
+                da.Fill(ds, strCommand);
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
 
             return ds;
@@ -357,7 +410,15 @@ namespace DatabaseHelper2008
 
             myConnection.Open();
             DataSet ds = new DataSet();
-            da.Fill(ds, strSQL);
+            try
+            {
+                da.Fill(ds, strSQL);
+            }
+            catch
+            {
+                myConnection.Close();
+                throw;
+            }
             myConnection.Close();
 
             return ds;
@@ -594,7 +655,15 @@ namespace DatabaseHelper2008
             returnParam.Direction = ParameterDirection.Output;
 
             conn.Open();
-            cmd.ExecuteNonQuery();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
             conn.Close();
 
             int iIdentity = 0;
@@ -644,6 +713,7 @@ namespace DatabaseHelper2008
             }
             catch
             {
+                conn.Close();
                 return -1;
             }
         }
@@ -676,6 +746,7 @@ namespace DatabaseHelper2008
             }
             catch
             {
+                conn.Close();
                 return -1;
             }
         }
@@ -695,7 +766,15 @@ namespace DatabaseHelper2008
             DataSet ds = new DataSet();
 
             da.SelectCommand.CommandTimeout = commandTimeoutInSeconds;
-            da.Fill(ds, strCustomSqlCommand);
+            try
+            {
+                da.Fill(ds, strCustomSqlCommand);
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
 
             return ds;
@@ -746,7 +825,15 @@ namespace DatabaseHelper2008
             _conn.Open();
             DataSet ds = new DataSet();
             da.SelectCommand.CommandTimeout = commandTimeoutInSeconds;
-            da.Fill(ds, strCommand);
+            try
+            {
+                da.Fill(ds, strCommand);
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
 
             return ds;
@@ -760,7 +847,16 @@ namespace DatabaseHelper2008
             string strCommand = "TRUNCATE TABLE " + strTable;
 
             SqlCommand cmd = new SqlCommand(strCommand, _conn);
-            int iNumOfRows = cmd.ExecuteNonQuery();
+            int iNumOfRows;
+            try
+            {
+                iNumOfRows = cmd.ExecuteNonQuery();
+            }
+            catch
+            {
+                _conn.Close();
+                throw;
+            }
             _conn.Close();
 
             return iNumOfRows;
@@ -787,7 +883,16 @@ namespace DatabaseHelper2008
             SqlConnection conn = new SqlConnection(strCon);
             conn.Open();
             SqlCommand cmd = new SqlCommand("SELECT * FROM " + strTable, conn);
-            SqlDataReader rdr = cmd.ExecuteReader();
+            SqlDataReader rdr;
+            try
+            {
+                rdr = cmd.ExecuteReader();
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
             DataTable schemaTable = rdr.GetSchemaTable();
             foreach (DataRow myField in schemaTable.Rows)
             {

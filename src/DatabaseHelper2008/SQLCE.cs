@@ -139,7 +139,15 @@ namespace DatabaseHelper2008
             da.SelectCommand = command;
             DataSet ds = new DataSet();
             sqlConn.Open();
-            da.Fill(ds);
+            try
+            {
+                da.Fill(ds);
+            }
+            catch
+            {
+                sqlConn.Close();
+                throw;
+            }
             sqlConn.Close();
             return ds;
         }
@@ -152,7 +160,15 @@ namespace DatabaseHelper2008
             da.SelectCommand = command;
             sqlConn.Open();
             DataSet ds = new DataSet();
-            da.Fill(ds, strCustomSqlCommand);
+            try
+            {
+                da.Fill(ds, strCustomSqlCommand);
+            }
+            catch
+            {
+                sqlConn.Close();
+                throw;
+            }
             sqlConn.Close();
             return ds;           
         }
@@ -192,7 +208,16 @@ namespace DatabaseHelper2008
                     command.Parameters.AddWithValue("@" + aWhereFields[i].ToString(), aWhereValues[i].ToString());
                 }
             }
-            int i2 = command.ExecuteNonQuery();
+            int i2;
+            try
+            {
+                i2 = command.ExecuteNonQuery();
+            }
+            catch
+            {
+                sqlConn.Close();
+                throw;
+            }
             sqlConn.Close();
             return i2;
         }
