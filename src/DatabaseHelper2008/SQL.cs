@@ -978,7 +978,11 @@ namespace DatabaseHelper2008
                     strXMLSchema += schema.Rows[i]["IS_NULLABLE"].ToString().Trim() + "</ALLOW_NULL>\r\n</COLUMN>\r\n";
                 }
             }
-            strXMLSchema += "</TABLE>\r\n</DATABASE>";
+            if (strTableName != "")
+            {
+                strXMLSchema += "</TABLE>\r\n";
+            }
+            strXMLSchema += "</DATABASE>";
             return strXMLSchema;
         }
 
@@ -1077,7 +1081,11 @@ namespace DatabaseHelper2008
                     strXMLSchema += "</PARAMETER>\r\n";
                 }
             }
-            strXMLSchema += "</PROCEDURE>\r\n</DATABASE>";
+            if (strWorkingSPName != "")
+            {
+                strXMLSchema += "</PROCEDURE>\r\n";
+            }
+            strXMLSchema += "</DATABASE>";
             return strXMLSchema;
         }
 
@@ -1125,7 +1133,11 @@ namespace DatabaseHelper2008
                     strXMLSchema += "</FOREIGN_KEY>\r\n";
                 }
             }
-            strXMLSchema += "</TABLE>\r\n</DATABASE>";
+            if (strTableName != "")
+            {
+                strXMLSchema += "</TABLE>\r\n";
+            }
+            strXMLSchema += "</DATABASE>";
             return strXMLSchema;
         }
 
@@ -1207,6 +1219,8 @@ namespace DatabaseHelper2008
             bool bIsFunction = false;
             foreach (DataRow prow in storedproc.Rows)
             {
+                string strStoredProcBefore = strStoredProc;
+                string strFunctionsBefore = strFunctions;
                 try
                 {
                     if (prow["ROUTINE_TYPE"].ToString().ToLower() == "procedure")
@@ -1263,7 +1277,11 @@ namespace DatabaseHelper2008
                         strStoredProc += "</stored-procedure>\r\n";
                     }
                 }
-                catch { }
+                catch
+                {
+                    strStoredProc = strStoredProcBefore;
+                    strFunctions = strFunctionsBefore;
+                }
             }
             strStoredProc += "</stored-procedures>\r\n";
             strFunctions += "</functions>\r\n";
