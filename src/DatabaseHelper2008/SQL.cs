@@ -796,6 +796,11 @@ namespace DatabaseHelper2008
             strWheres = strWheres.Remove(strWheres.Length - 4, 4);
 
             string strFlds = "";
+            for (int j = 0; j < aFields.Length; j++)
+            {
+                strFlds = strFlds + aFields[j].ToString() + ",";
+            }
+            strFlds = strFlds.TrimEnd(',');
 
             if (strFlds.Length == 0)
             {
@@ -1152,7 +1157,12 @@ namespace DatabaseHelper2008
             DataSet ds = new DataSet();
             da.Fill(ds, strCommand);
 
-            return ds.Tables[0].Rows[0][0].ToString().Trim();
+            string strReturn = "";
+            foreach (DataRow tr in ds.Tables[0].Rows)
+            {
+                strReturn += tr["text"].ToString();
+            }
+            return strReturn.Trim();
         }
 
         public static string GetXMLDatabaseLayout(string strDBName, string strVersion, string strConn)
